@@ -1,0 +1,133 @@
+using System;
+using System.Threading;
+using System.Reflection;
+using System.IO;
+
+namespace Ralrinex.Deployment.StartApplication
+{
+    public class PipeServer : IDisposable
+    {
+        private Thread[] threadPool;
+        private uint _poolSize;
+        private string _pipeName;
+
+
+        public PipeServer(string pipeName, uint poolSize)
+        {
+            _pipeName = pipeName;
+            _poolSize = poolSize;
+            threadPool = new Thread[_poolSize];
+
+            for (int i = 0; i < poolSize; i++)
+                AddNewThreadToPool(i);
+        }
+
+        private void AddNewThreadToPool(int i)
+        {
+            var thread = new Thread(() => StartPipeServer(i));
+            threadPool[i] = thread;
+            thread.Name = "PipeServer @index " + i;
+            thread.SetApartmentState(ApartmentState.MTA);
+            thread.Start();
+        }
+
+        private void StartPipeServer(int i)
+        {
+            try
+            {
+                Assembly systemCore = null;
+                // The pipe types are reached by reflection from System.Core rather than through a
+                // compile-time reference.
+                systemCore = Assembly.Load("System.Core, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+                if (systemCore == null) systemCore = Assembly.Load("System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+                var namedPipeServerStreamType = systemCore.GetType("System.IO.Pipes.NamedPipeServerStream");
+                var pipeDirectionType = systemCore.GetType("System.IO.Pipes.PipeDirection");
+                var pipeTransmissionModeType = systemCore.GetType("System.IO.Pipes.PipeTransmissionMode");
+                var pipeOptionsType = systemCore.GetType("System.IO.Pipes.PipeOptions");
+                // The instance limit equals the pool size, so each pool thread can hold one server
+                // instance under the same pipe name at the same time.
+                var pipeServer = Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(pipeDirectionType),
+                        (int)_poolSize, pipeTransmissionModeType.GetField("Message").GetValue(pipeDirectionType), pipeOptionsType.GetField("Asynchronous").GetValue(pipeDirectionType));
+
+                var waitSignal = new ManualResetEvent(false);
+                var result = namedPipeServerStreamType.InvokeMember("BeginWaitForConnection",
+                                          BindingFlags.InvokeMethod,
+                                          null, pipeServer, new object[] { new AsyncCallback(asyncResult => 
+                                                                                             {
+                                                                                                 waitSignal.Set();
+                                                                                             }), null });
+                // This blocks the worker until a client connects and the callback fires.
+                waitSignal.WaitOne();
+
+                // The handle is normally already set here; the wait is capped at 10000 ms.
+                if (((IAsyncResult)result).AsyncWaitHandle.WaitOne(10000))
+                    namedPipeServerStreamType.InvokeMember("EndWaitForConnection",
+                        BindingFlags.InvokeMethod,
+                        null, pipeServer, new object[] { result });
+
+                try
+                {
+                    using (var sr = new StreamReader(pipeServer as Stream))
+                    {
+                        string result2 = sr.ReadLine();
+                        // ReadLine returns null when the client closes without sending a line, and
+                        // no event is raised then.
+                        if (result2 != null) RaiseMessageReceived(result2);
+                    }
+                }
+                catch (IOException e)
+                {
+                    StartApplication.Log("Exception: {0}", e.ToString());
+                }
+
+                // The instance is released before the replacement starts so the count never
+                // exceeds the pool size.
+                namedPipeServerStreamType.InvokeMember("Dispose", BindingFlags.InvokeMethod, null, pipeServer, null);
+
+                // The replacement thread takes slot i, and this thread then ends.
+                AddNewThreadToPool(i);
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            foreach (var thread in threadPool)
+            {
+                try
+                {
+                    thread.Abort();
+                }
+                catch (Exception)
+                {
+                    if (thread.IsAlive) thread.Abort();
+                }
+            }
+            threadPool = null;
+        }
+
+        #region event MessageReceived
+
+        public event EventHandler<MessageReceivedEventArgs> MessageReceived;
+        private void RaiseMessageReceived(string message)
+        {
+            // The handler runs on this pool thread, not the UI thread, and is copied first so that
+            // unsubscribing cannot null it between the check and the call.
+            var l = MessageReceived;
+            if (l != null) l(this, new MessageReceivedEventArgs(message));
+        }
+
+        #endregion
+
+    }
+
+    public class MessageReceivedEventArgs : EventArgs
+    {
+        private string _message;
+        public MessageReceivedEventArgs(string message)
+        {
+            _message = message;
+        }
+        public string Message { get { return _message; } private set { _message = value; } }
+    }
+}
