@@ -47,7 +47,7 @@ namespace Ralrinex.Deployment.StartApplication
                 // The instance limit equals the pool size, so each pool thread can hold one server
                 // instance under the same pipe name at the same time.
                 var pipeServer = Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(pipeDirectionType),
-                        (int)_poolSize, pipeTransmissionModeType.GetField("Message").GetValue(pipeDirectionType), pipeOptionsType.GetField("Asynchronous").GetValue(pipeDirectionType));
+                        (int)_poolSize, pipeTransmissionModeType.GetField(Environment.OSVersion.Platform == PlatformID.Unix ? "Byte" : "Message").GetValue(pipeDirectionType), pipeOptionsType.GetField("Asynchronous").GetValue(pipeDirectionType));
 
                 var waitSignal = new ManualResetEvent(false);
                 var result = namedPipeServerStreamType.InvokeMember("BeginWaitForConnection",
