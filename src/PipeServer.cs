@@ -58,6 +58,7 @@ namespace Ralrinex.Deployment.StartApplication
                                                                                              }), null });
                 // This blocks the worker until a client connects and the callback fires.
                 waitSignal.WaitOne();
+                waitSignal.Close();
 
                 // The handle is normally already set here; the wait is capped at 10000 ms.
                 if (((IAsyncResult)result).AsyncWaitHandle.WaitOne(10000))
