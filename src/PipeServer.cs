@@ -10,6 +10,7 @@ namespace Ralrinex.Deployment.StartApplication
         private Thread[] threadPool;
         private uint _poolSize;
         private string _pipeName;
+        private readonly object _poolLock = new object();
 
 
         public PipeServer(string pipeName, uint poolSize)
@@ -25,10 +26,16 @@ namespace Ralrinex.Deployment.StartApplication
         private void AddNewThreadToPool(int i)
         {
             var thread = new Thread(() => StartPipeServer(i));
-            threadPool[i] = thread;
-            thread.Name = "PipeServer @index " + i;
-            thread.SetApartmentState(ApartmentState.MTA);
-            thread.Start();
+            // Dispose holds the lock while it aborts the pool, so a replacement either is in the
+            // array when Dispose reads it or is not started at all.
+            lock (_poolLock)
+            {
+                if (threadPool == null) return;
+                threadPool[i] = thread;
+                thread.Name = "PipeServer @index " + i;
+                thread.SetApartmentState(ApartmentState.MTA);
+                thread.Start();
+            }
         }
 
         private void StartPipeServer(int i)
@@ -93,18 +100,21 @@ namespace Ralrinex.Deployment.StartApplication
 
         public void Dispose()
         {
-            foreach (var thread in threadPool)
+            lock (_poolLock)
             {
-                try
+                foreach (var thread in threadPool)
                 {
-                    thread.Abort();
+                    try
+                    {
+                        thread.Abort();
+                    }
+                    catch (Exception)
+                    {
+                        if (thread.IsAlive) thread.Abort();
+                    }
                 }
-                catch (Exception)
-                {
-                    if (thread.IsAlive) thread.Abort();
-                }
+                threadPool = null;
             }
-            threadPool = null;
         }
 
         #region event MessageReceived
