@@ -40,6 +40,7 @@ namespace Ralrinex.Deployment.StartApplication
 
         private void StartPipeServer(int i)
         {
+            Stream pipeServer = null;
             try
             {
                 Assembly systemCore = null;
@@ -53,7 +54,7 @@ namespace Ralrinex.Deployment.StartApplication
                 var pipeOptionsType = systemCore.GetType("System.IO.Pipes.PipeOptions");
                 // The instance limit equals the pool size, so each pool thread can hold one server
                 // instance under the same pipe name at the same time.
-                var pipeServer = Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(pipeDirectionType),
+                pipeServer = (Stream)Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(pipeDirectionType),
                         (int)_poolSize, pipeTransmissionModeType.GetField(Environment.OSVersion.Platform == PlatformID.Unix ? "Byte" : "Message").GetValue(pipeDirectionType), pipeOptionsType.GetField("Asynchronous").GetValue(pipeDirectionType));
 
                 var waitSignal = new ManualResetEvent(false);
@@ -87,15 +88,23 @@ namespace Ralrinex.Deployment.StartApplication
                 {
                     StartApplication.Log("Exception: {0}", e.ToString());
                 }
-
+            }
+            catch (Exception e)
+            {
+                // The abort from Dispose, also when reflection wraps it, is no failure.
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
+                    StartApplication.Log("Exception: {0}", e.ToString());
+            }
+            finally
+            {
                 // The instance is released before the replacement starts so the count never
                 // exceeds the pool size.
-                namedPipeServerStreamType.InvokeMember("Dispose", BindingFlags.InvokeMethod, null, pipeServer, null);
-
-                // The replacement thread takes slot i, and this thread then ends.
-                AddNewThreadToPool(i);
+                if (pipeServer != null) pipeServer.Dispose();
             }
-            catch (Exception) { }
+
+            // The replacement thread takes slot i, also after a failed connection, and this thread
+            // then ends. An instance that could not be created is not retried, as it would fail again.
+            if (pipeServer != null) AddNewThreadToPool(i);
         }
 
         public void Dispose()

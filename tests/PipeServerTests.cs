@@ -49,13 +49,18 @@ namespace Ralrinex.Deployment.StartApplication.Tests
             using (var server = new PipeServer(pipeName, 3))
             {
                 server.MessageReceived += (sender, e) => received.Add(Thread.CurrentThread.Name + ": " + e.Message);
+                // A handler that fails ends its connection, and its slot is refilled too.
+                server.MessageReceived += (sender, e) => { if (e.Message == "fail") throw new InvalidOperationException(); };
                 string message;
-                foreach (var line in new[] { "first", null, "second", "third" })
+                foreach (var line in new[] { "first", null, "fail", "fail", "fail", "second", "third" })
                 {
                     Send(pipeName, line);
                     if (line == null) continue;
                     Assert.True(received.TryTake(out message, 10000));
                     Assert.Matches("^PipeServer @index [0-2]: " + line + "$", message);
+                    // Under Mono a line sent while every slot is between its release and its refill
+                    // is lost, so the next line waits until the failed slot is refilled.
+                    if (line == "fail") Thread.Sleep(500);
                 }
                 Assert.False(received.TryTake(out message, 500));
             }
