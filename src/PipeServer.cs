@@ -78,10 +78,10 @@ namespace Ralrinex.Deployment.StartApplication
                 {
                     using (var sr = new StreamReader(pipeServer as Stream))
                     {
-                        string result2 = sr.ReadLine();
+                        string line = sr.ReadLine();
                         // ReadLine returns null when the client closes without sending a line, and
                         // no event is raised then.
-                        if (result2 != null) RaiseMessageReceived(result2);
+                        if (line != null) RaiseMessageReceived(line);
                     }
                 }
                 catch (IOException e)
@@ -133,8 +133,8 @@ namespace Ralrinex.Deployment.StartApplication
         {
             // The handler runs on this pool thread, not the UI thread, and is copied first so that
             // unsubscribing cannot null it between the check and the call.
-            var l = MessageReceived;
-            if (l != null) l(this, new MessageReceivedEventArgs(message));
+            var handler = MessageReceived;
+            if (handler != null) handler(this, new MessageReceivedEventArgs(message));
         }
 
         #endregion
