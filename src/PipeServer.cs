@@ -43,10 +43,9 @@ namespace Ralrinex.Deployment.StartApplication
             Stream pipeServer = null;
             try
             {
-                Assembly systemCore = null;
                 // The pipe types are reached by reflection from System.Core rather than through a
                 // compile-time reference.
-                systemCore = Assembly.Load("System.Core, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
+                Assembly systemCore = Assembly.Load("System.Core, Version=3.5.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
                 if (systemCore == null) systemCore = Assembly.Load("System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089");
                 var namedPipeServerStreamType = systemCore.GetType("System.IO.Pipes.NamedPipeServerStream");
                 var pipeDirectionType = systemCore.GetType("System.IO.Pipes.PipeDirection");
@@ -76,7 +75,7 @@ namespace Ralrinex.Deployment.StartApplication
 
                 try
                 {
-                    using (var sr = new StreamReader(pipeServer as Stream))
+                    using (var sr = new StreamReader(pipeServer))
                     {
                         string line = sr.ReadLine();
                         // ReadLine returns null when the client closes without sending a line, and
