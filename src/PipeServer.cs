@@ -53,8 +53,8 @@ namespace Ralrinex.Deployment.StartApplication
                 var pipeOptionsType = systemCore.GetType("System.IO.Pipes.PipeOptions");
                 // The instance limit equals the pool size, so each pool thread can hold one server
                 // instance under the same pipe name at the same time.
-                pipeServer = (Stream)Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(pipeDirectionType),
-                        (int)_poolSize, pipeTransmissionModeType.GetField(Environment.OSVersion.Platform == PlatformID.Unix ? "Byte" : "Message").GetValue(pipeDirectionType), pipeOptionsType.GetField("Asynchronous").GetValue(pipeDirectionType));
+                pipeServer = (Stream)Activator.CreateInstance(namedPipeServerStreamType, _pipeName, pipeDirectionType.GetField("InOut").GetValue(null),
+                        (int)_poolSize, pipeTransmissionModeType.GetField(Environment.OSVersion.Platform == PlatformID.Unix ? "Byte" : "Message").GetValue(null), pipeOptionsType.GetField("Asynchronous").GetValue(null));
 
                 var waitSignal = new ManualResetEvent(false);
                 var result = namedPipeServerStreamType.InvokeMember("BeginWaitForConnection",
